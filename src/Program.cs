@@ -13,10 +13,10 @@ namespace Miqyas.Setup
         {
             bool silent = args.Contains("/silent", StringComparer.OrdinalIgnoreCase);
             bool uninstall = args.Contains("/uninstall", StringComparer.OrdinalIgnoreCase);
-            int r = Array.FindIndex(args, a => a.Equals("/addins-root", StringComparison.OrdinalIgnoreCase));
+            int rootIndex = Array.FindIndex(args, a => a.Equals("/addins-root", StringComparison.OrdinalIgnoreCase));
             // The value after /addins-root replaces the per-user Addins folder. Without a
             // following argument, the real folder is used.
-            string testRoot = r >= 0 && r + 1 < args.Length ? args[r + 1] : null;
+            string testRoot = rootIndex >= 0 && rootIndex + 1 < args.Length ? args[rootIndex + 1] : null;
             // Takes the argument after /years, for example "2024,2025". It is null when /years is
             // absent or last.
             string requested = args.SkipWhile(a => !a.Equals("/years", StringComparison.OrdinalIgnoreCase)).Skip(1).FirstOrDefault();
